@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CynoTro;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,5 @@
+using System;
+
+namespace CynoTro.Sessions;
+
+public sealed record DeviceCount(string DeviceId, string Operator, int Scans, DateTime LastSeen);

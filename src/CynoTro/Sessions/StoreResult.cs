@@ -1,0 +1,3 @@
+namespace CynoTro.Sessions;
+
+public sealed record StoreResult(StoreStatus Status, int Total, int Mine, string? Reason = null);

@@ -1,0 +1,32 @@
+namespace CynoTro.Sessions;
+
+/// <summary>
+/// How a session treats a value it already holds.
+/// </summary>
+public enum DuplicateRule
+{
+    AllowDuplicates = 0,
+    UniqueInSession = 1,
+    UniqueByDevice = 2,
+}
+
+/// <summary>
+/// A connected phone. Session replies and pushes are sent through this,
+/// whichever transport the phone uses.
+/// </summary>
+public interface ISessionClient
+{
+    string DeviceId { get; }
+    string Transport { get; } // "wifi" or "relay"
+    Task SendAsync(object message);
+}
+
+/// <summary>
+/// Outcome of storing a value in a session.
+/// </summary>
+public enum StoreStatus
+{
+    Stored = 0,
+    Duplicate = 1,
+    Rejected = 2,
+}
