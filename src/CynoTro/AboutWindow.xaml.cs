@@ -19,7 +19,7 @@ public partial class AboutWindow : Window
         VersionText.Text = $"Version {_updates.CurrentVersion}" +
             (_updates.IsInstalled ? "" : "  (portable copy)");
         CompatText.Text =
-            $"Pairs with Norsabex 1.2 or newer on Android (protocol {Net.Compat.ProtocolVersion}, " +
+            $"Pairs with Norsabex 1.2 or newer on Android (protocol {Net.Compat.AgentProtocol}, " +
             $"accepts {Net.Compat.MinPhoneProtocol} and up).";
         DetailsText.Text = SupportDetails();
         CopyrightText.Text = $"© {DateTime.Now.Year} Lorlavan Software Private Limited";
@@ -29,7 +29,7 @@ public partial class AboutWindow : Window
     {
         var nl = Environment.NewLine;
         return $"CynoTro {_updates.CurrentVersion}{(_updates.IsInstalled ? " (installed)" : " (portable)")}" + nl
-             + $"Protocol {Net.Compat.ProtocolVersion}" + nl
+             + $"Protocol {Net.Compat.AgentProtocol}" + nl
              + $"Windows {Environment.OSVersion.Version} ({(Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit")})" + nl
              + $"PC: {Environment.MachineName}";
     }

@@ -178,7 +178,7 @@ public sealed class ScanServer
         try
         {
             using var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            s.Connect("8.8.8.8", 65530);
+            s.Connect(Environment.GetEnvironmentVariable("NORSABEX_ROUTE_PROBE") ?? "8.8.8.8", 65530);
             if (s.LocalEndPoint is IPEndPoint ep) { return ep.Address.ToString(); }
         }
         catch { }

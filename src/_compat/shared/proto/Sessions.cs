@@ -1,16 +1,6 @@
 namespace CynoTro.Sessions;
 
 /// <summary>
-/// How a session treats a value it already holds.
-/// </summary>
-public enum DuplicateRule
-{
-    AllowDuplicates = 0,
-    UniqueInSession = 1,
-    UniqueByDevice = 2,
-}
-
-/// <summary>
 /// A connected phone. Session replies and pushes are sent through this,
 /// whichever transport the phone uses.
 /// </summary>
