@@ -56,6 +56,10 @@ public sealed class SessionDb
 	public SessionRecord? GetSession(string id)
 		=> Run(c => Query(c, $"SELECT {Columns} FROM sessions WHERE id = $a", id).FirstOrDefault());
 
+	/// <summary>Every session, newest first.</summary>
+	public IReadOnlyList<SessionRecord> AllSessions()
+		=> Run(c => Query(c, $"SELECT {Columns} FROM sessions ORDER BY created_at DESC"));
+
 	public Task CloseSessionAsync(string id)
 		=> Task.FromResult(Run(c => Exec(c, "UPDATE sessions SET closed_at = $a WHERE id = $b AND closed_at IS NULL", Time(DateTime.UtcNow), id)));
 
