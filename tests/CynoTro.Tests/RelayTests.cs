@@ -36,12 +36,6 @@ public sealed class RelayTests : IAsyncLifetime
         await _relay.StopAsync();
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     /// <summary>A phone on the internet: it scanned the QR, so it holds the relay secret.</summary>
     private sealed class RelayPhone(ClientWebSocket socket, RelayCrypto crypto) : IDisposable
     {
