@@ -53,8 +53,7 @@ public sealed class SessionDb
 	public SessionRecord? FindLiveByCode(string code)
 		=> Run(c => Query(c, $"SELECT {Columns} FROM sessions WHERE mode = 'live' AND code = $a", code).FirstOrDefault());
 
-	public SessionRecord? GetSession(string id)
-		=> Run(c => Query(c, $"SELECT {Columns} FROM sessions WHERE id = $a", id).FirstOrDefault());
+	public SessionRecord? GetSession(string id) => Run(c => Find(c, id));
 
 	/// <summary>Every session, newest first.</summary>
 	public IReadOnlyList<SessionRecord> AllSessions()
@@ -78,7 +77,7 @@ public sealed class SessionDb
 	public Task<StoreResult> RecordScanAsync(ScanRow row, bool sync = false)
 		=> Task.FromResult(Run(c =>
 		{
-			var session = Query(c, $"SELECT {Columns} FROM sessions WHERE id = $a", row.SessionId).FirstOrDefault();
+			var session = Find(c, row.SessionId);
 			StoreResult Result(StoreStatus status, string? reason = null) => new(status,
 				Scalar(c, "SELECT COUNT(*) FROM scans WHERE session_id = $a", row.SessionId),
 				Scalar(c, "SELECT COUNT(*) FROM scans WHERE session_id = $a AND device_id IS $b", row.SessionId, row.DeviceId),
@@ -87,8 +86,7 @@ public sealed class SessionDb
 			if (session is null) return Result(StoreStatus.Rejected, "not_found");
 			if (session.ClosedAt is not null && !sync) return Result(StoreStatus.Rejected, "closed");
 			if (session.Locked) return Result(StoreStatus.Rejected, "locked");
-			if (Scalar(c, "SELECT COUNT(*) FROM scans WHERE session_id = $a AND scan_id = $b", row.SessionId, row.ScanId) > 0)
-				return Result(StoreStatus.Duplicate);
+			if (HasScan(c, row.SessionId, row.ScanId)) return Result(StoreStatus.Duplicate);
 
 			var canonical = SessionRules.Canonical(row.Value);
 			var held = session.Rule switch
@@ -138,14 +136,7 @@ public sealed class SessionDb
 			Time(DateTime.UtcNow), stored, status, transferId)));
 
 	public HashSet<string> ExistingScanIds(string sessionId, IEnumerable<string> ids)
-		=> Run(c =>
-		{
-			var have = new HashSet<string>();
-			foreach (var id in ids.Distinct())
-				if (Scalar(c, "SELECT COUNT(*) FROM scans WHERE session_id = $a AND scan_id = $b", sessionId, id) > 0)
-					have.Add(id);
-			return have;
-		});
+		=> Run(c => ids.Where(id => HasScan(c, sessionId, id)).ToHashSet());
 
 	// ── helpers ──────────────────────────────────────────────────────
 
@@ -158,6 +149,12 @@ public sealed class SessionDb
 			return work(c);
 		}
 	}
+
+	private static SessionRecord? Find(SqliteConnection c, string id)
+		=> Query(c, $"SELECT {Columns} FROM sessions WHERE id = $a", id).FirstOrDefault();
+
+	private static bool HasScan(SqliteConnection c, string sessionId, string scanId)
+		=> Scalar(c, "SELECT COUNT(*) FROM scans WHERE session_id = $a AND scan_id = $b", sessionId, scanId) > 0;
 
 	private static void Insert(SqliteConnection c, SessionRecord s)
 		=> Exec(c, """
