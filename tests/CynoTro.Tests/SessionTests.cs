@@ -59,6 +59,24 @@ public sealed class SessionTests : IDisposable
     }
 
     [Fact]
+    public async Task AReconnectedPhoneStaysJoinedWhenItsOldConnectionGoes()
+    {
+        var session = await _hub.CreateLiveAsync("s", DuplicateRule.AllowDuplicates, null, null);
+        var gone = new TaskCompletionSource();
+        _server.OnPhoneGone += _ => gone.TrySetResult();
+        var (old, _) = await Phone.PairAsync(_server);
+        await old.AskAsync(new { t = "session.join", code = session.Code });
+        var (phone, _) = await Phone.PairAsync(_server);
+        using var _p = phone;
+        await phone.AskAsync(new { t = "session.join", code = session.Code });
+
+        old.Dispose();
+        await gone.Task;
+        Assert.Equal(1, _hub.MembersOf(session.Id));
+        Assert.Equal("stored", (await phone.AskAsync(new { t = "session.scan", session_id = session.Id, value = "A" })).Str("status"));
+    }
+
+    [Fact]
     public async Task PocketSessionSyncIsIdempotentByScanId()
     {
         var (phone, _) = await Phone.PairAsync(_server, "pocket-1");

@@ -68,11 +68,12 @@ public sealed class SessionHub(SessionDb db)
         SessionChanged?.Invoke(sessionId);
     }
 
-    /// <summary>Called by a transport when a device goes away.</summary>
+    /// <summary>Called by a transport when a device goes away. A newer connection of
+    /// the same device, joined since, stays.</summary>
     public void ClientGone(ISessionClient client)
     {
         foreach (var (sid, members) in _members)
-            if (members.TryRemove(client.DeviceId, out _))
+            if (members.TryRemove(KeyValuePair.Create(client.DeviceId, client)))
                 SessionChanged?.Invoke(sid);
     }
 
