@@ -63,7 +63,9 @@ public sealed class SessionTests : IDisposable
     {
         var session = await _hub.CreateLiveAsync("s", DuplicateRule.AllowDuplicates, null, null);
         var gone = new TaskCompletionSource();
-        _server.OnPhoneGone += _ => gone.TrySetResult();
+        _server.ClientGone = c => { _hub.ClientGone(c); gone.TrySetResult(); };
+        _server.OnPhonePaired += (id, name, app) => DeviceRegistry.Seen(id, name ?? "", "wifi", app);
+        _server.OnPhoneGone += DeviceRegistry.Gone;
         var (old, _) = await Phone.PairAsync(_server);
         await old.AskAsync(new { t = "session.join", code = session.Code });
         var (phone, _) = await Phone.PairAsync(_server);
@@ -74,6 +76,7 @@ public sealed class SessionTests : IDisposable
         await gone.Task;
         Assert.Equal(1, _hub.MembersOf(session.Id));
         Assert.Equal("stored", (await phone.AskAsync(new { t = "session.scan", session_id = session.Id, value = "A" })).Str("status"));
+        Assert.True(DeviceRegistry.All().Single(d => d.Device.Id == "p1").Online);
     }
 
     [Fact]

@@ -367,7 +367,7 @@ public sealed class ScanServer
                 {
                     _live.TryRemove(phone, out _);
                     ClientGone?.Invoke(phone);
-                    OnPhoneGone?.Invoke(deviceId);
+                    if (!_live.Keys.Any(c => c.DeviceId == deviceId)) OnPhoneGone?.Invoke(deviceId);
                 }
             }
         }
