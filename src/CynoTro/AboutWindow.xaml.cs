@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Navigation;
-using Color = System.Windows.Media.Color;
 
 namespace CynoTro;
 

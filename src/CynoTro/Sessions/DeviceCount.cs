@@ -1,5 +1,3 @@
-using System;
-
 namespace CynoTro.Sessions;
 
 public sealed record DeviceCount(string DeviceId, string Operator, int Scans, DateTime LastSeen);

@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace CynoTro.Sessions;
 
 /// <summary>How one barcode behaves inside a session.</summary>
