@@ -118,7 +118,7 @@ public sealed class ScanServer
     private readonly ConcurrentDictionary<WifiClient, byte> _live = new();
 
     public Func<bool> AllowAutoConnect { get; set; } = () => true;
-    public Func<System.Text.Json.JsonElement, Sessions.ISessionClient, Task<object?>>? Router { get; set; }
+    public Func<JsonElement, Sessions.ISessionClient, Task<object?>>? Router { get; set; }
     public Action<Sessions.ISessionClient>? ClientGone { get; set; }
     public async Task BroadcastAsync(object message)
     {
@@ -207,7 +207,7 @@ public sealed class ScanServer
         var lan = LanCandidates();
         if (lan.Count > 1)
         {
-            OnLog?.Invoke("Other addresses: " + string.Join(", ", lan.Skip(1).Select(ip => ip)));
+            OnLog?.Invoke("Other addresses: " + string.Join(", ", lan.Skip(1)));
         }
         _ = AcceptLoop(_cts.Token);
     }
@@ -242,9 +242,7 @@ public sealed class ScanServer
                     continue;
                 }
 
-                var remote = client;
-                var peerAddr = peer;
-                _ = HandleClient(remote, peerAddr, ct).ContinueWith(_ => Interlocked.Decrement(ref _clientCount),
+                _ = HandleClient(client, peer, ct).ContinueWith(_ => Interlocked.Decrement(ref _clientCount),
                     TaskScheduler.Default);
             }
             catch (OperationCanceledException) { break; }

@@ -2,6 +2,7 @@ using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using CynoTro.Sessions;
 
 namespace CynoTro.Net;
 
@@ -32,11 +33,11 @@ public sealed class RelayClient
     public bool IsConnected => _ws?.State == WebSocketState.Open;
     public int PhonesOnline { get; private set; }
 
-    public System.Func<System.Text.Json.JsonElement, CynoTro.Sessions.ISessionClient, System.Threading.Tasks.Task<object?>>? Router { get; set; }
+    public Func<JsonElement, ISessionClient, Task<object?>>? Router { get; set; }
     public string SecretForQr => RelayCrypto.B64Url(_secret);
 
     public Task BroadcastAsync(object message) => SendAsync(_crypto.Encrypt(
-        System.Text.Json.JsonSerializer.Serialize(message)), System.Threading.CancellationToken.None);
+        JsonSerializer.Serialize(message)), CancellationToken.None);
 
     public RelayClient() => _crypto = new RelayCrypto(_secret);
 
@@ -92,7 +93,7 @@ public sealed class RelayClient
 
     async Task ReceiveLoop(ClientWebSocket ws, CancellationToken ct)
     {
-        var buffer = new byte[65536];
+        var buffer = new byte[RelayCrypto.MaxFrameBytes];
         while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
         {
             // Reassemble a full message.
@@ -164,7 +165,7 @@ public sealed class RelayClient
             if (msg.t == "clip")
             {
                 // A phone copied something and asked us to set the desktop clipboard.
-                if (!string.IsNullOrEmpty(msg.text) && msg.text.Length <= 10000) OnClip?.Invoke(msg.text!);
+                if (!string.IsNullOrEmpty(msg.text) && msg.text.Length <= 10000) OnClip?.Invoke(msg.text);
                 continue;
             }
 
@@ -248,7 +249,7 @@ public sealed class RelayClient
 
     static string Short(string s) => s.Length <= 90 ? s : s[..90] + "…";
 
-    sealed class RelayPhone : CynoTro.Sessions.ISessionClient
+    sealed class RelayPhone : ISessionClient
     {
         readonly RelayClient _owner;
         public string DeviceId { get; }
