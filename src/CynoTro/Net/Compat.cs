@@ -4,8 +4,8 @@ using System.Text.Json;
 namespace CynoTro.Net;
 
 /// <summary>
-/// Protocol/agent compatibility (release spec §2.3). Keeping compat logic here
-/// keeps WebSocketServer and other transport code from becoming policy blobs.
+/// Protocol/agent compatibility. Keeping compat logic here keeps ScanServer,
+/// RelayClient and other transport code from becoming policy blobs.
 /// Release builds may tighten the floors; dev builds stay permissive so the PC
 /// and pocket can ship independently during development.
 /// </summary>
@@ -15,7 +15,7 @@ public static class Compat
     public const int AgentProtocol = 4;
 
     /// <summary>
-    /// Minimum phone protocol the agent accepts (spec 2.3). Dev default 3 so
+    /// Minimum phone protocol the agent accepts. Dev default 3 so
     /// the old pocket keeps working while the fleet migrates; release builds
     /// should raise this as deployments complete. Override via
     /// NORSABEX_COMPAT_MIN_PHONE for testing.

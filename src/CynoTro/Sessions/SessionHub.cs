@@ -188,7 +188,7 @@ public sealed class SessionHub(SessionDb db)
             ParseTime(Str(s, "created_at")), client.DeviceId, Str(s, "operator") ?? "", localId);
         if (session.Locked)
         {
-            // Content upload against a locked session is refused (spec).
+            // Content upload against a locked session is refused.
             return new { t = "sync.error", device_id = client.DeviceId, reason = "locked" };
         }
 
@@ -212,7 +212,7 @@ public sealed class SessionHub(SessionDb db)
         if (!m.TryGetProperty("scans", out var arr) || arr.ValueKind != JsonValueKind.Array)
             return new { t = "sync.error", device_id = client.DeviceId, reason = "bad_request" };
 
-        // Bounded application (spec): cap the batch size.
+        // Bounded application: cap the batch size.
         int stored = 0, dup = 0;
         long lastSeq = -1;
         foreach (var sc in arr.EnumerateArray().Take(MaxBatch))

@@ -7,7 +7,7 @@ namespace CynoTro.Sessions;
 public interface ISessionClient
 {
     string DeviceId { get; }
-    string Transport { get; } // "wifi" or "relay"
+    string Transport { get; } // "wifi" or "internet"
     Task SendAsync(object message);
 }
 
